@@ -1,7 +1,7 @@
 using GALRALIX.CADCAM.Setup.Analytics.Data;
 using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using NLog;
 using NLog.Config;
 using NLog.Targets;

@@ -1,11 +1,11 @@
 namespace GALRALIX.CADCAM.Setup.Launcher.Enums
 {
 	/// <summary>
-	/// full is 0, so a default Displaymode value is full.
+	/// normal is 0, so a default Displaymode value is normal.
 	/// </summary>
 	public enum Displaymode
 	{
-		full,
+		normal,
 		passive,
 		quiet
 	}

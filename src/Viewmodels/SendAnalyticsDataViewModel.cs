@@ -5,7 +5,7 @@ using System.Windows.Input;
 using GALRALIX.CADCAM.Setup.Analytics;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using NLog;
 
 namespace GALRALIX.CADCAM.Setup.Launcher.Viewmodels
