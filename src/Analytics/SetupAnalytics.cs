@@ -82,7 +82,7 @@ namespace GALRALIX.CADCAM.Setup.Analytics
         {
             var record = new
             {
-                SessionId = SessionId,
+                SessionId,
                 Time = DateTime.UtcNow,
                 Product = product,
                 Stage = stage,
