@@ -29,8 +29,8 @@ namespace GALRALIX.CADCAM.Setup.Launcher
         private const uint WUSA_NOTAPPLICABLE = 0x80240017;
         private const uint WUSA_REBOOTREQUIRED = 0xBC2;
         private const int PREREQUISITES_REBOOTREQUIRED = 3010;
-        private const long INSTALLSPACE_MB = 8192;
-        private const long CACHESPACE_MB = 4096;
+        internal const long INSTALLSPACE_MB = 8192;
+        internal const long CACHESPACE_MB = 4096;
         private const int CBATIMEOUT_MS = 120000;
         private const int CBAPOLLINTERVAL_MS = 500;
 

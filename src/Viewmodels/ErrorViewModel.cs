@@ -51,10 +51,10 @@ namespace GALRALIX.CADCAM.Setup.Launcher.Viewmodels
                     ErrorText = Resources.Launcher.VERIFICATION_FAILED;
                     break;
                 case ErrorReason.InstallSpaceShortage:
-                    ErrorText = Resources.Launcher.INSTALL_SPACE_SHORTAGE;
+                    ErrorText = string.Format(Resources.Launcher.INSTALL_SPACE_SHORTAGE, CheckModel.INSTALLSPACE_MB);
                     break;
                 case ErrorReason.CacheSpaceShortage:
-                    ErrorText = Resources.Launcher.PACKAGE_CACHE_SHORTAGE;
+                    ErrorText = string.Format(Resources.Launcher.PACKAGE_CACHE_SHORTAGE, CheckModel.CACHESPACE_MB);
                     break;
                 // A reason without a case gets this fixed English text instead of a resource
                 // string.
