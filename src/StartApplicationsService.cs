@@ -57,11 +57,13 @@ namespace GALRALIX.CADCAM.Setup.Launcher
                 startInfo.Arguments = commandLine;
                 try
                 {
-                    Process cbaProcess = Process.Start(startInfo);
-                    logger.Debug("Waiting for cba.exe exit");
-                    cbaProcess.WaitForExit();
-                    logger.Debug(string.Format("cba.exe exitcode = [{0}]", cbaProcess.ExitCode));
-                    eventArgs.Result = cbaProcess.ExitCode;
+                    using (Process cbaProcess = Process.Start(startInfo))
+                    {
+                        logger.Debug("Waiting for cba.exe exit");
+                        cbaProcess.WaitForExit();
+                        logger.Debug(string.Format("cba.exe exitcode = [{0}]", cbaProcess.ExitCode));
+                        eventArgs.Result = cbaProcess.ExitCode;
+                    }
                 }
                 catch (System.ComponentModel.Win32Exception)
                 {

@@ -69,12 +69,14 @@ namespace GALRALIX.CADCAM.Setup.Launcher
             {
                 // With Verb "runas", UseShellExecute keeps its .NET Framework default of true,
                 // which the verb needs to raise the elevation prompt.
-                var setupProcess = Process.Start(processStartInfo);
-                setupProcess.WaitForExit();
-                // ExitCode is an int; the cast keeps its bits, so HRESULTs such as 0x80240017 stay
-                // readable as uint, and a plain -1 would become uint.MaxValue, the same value as
-                // the not-run result.
-                returnCode = (uint)setupProcess.ExitCode;
+                using (var setupProcess = Process.Start(processStartInfo))
+                {
+                    setupProcess.WaitForExit();
+                    // ExitCode is an int; the cast keeps its bits, so HRESULTs such as 0x80240017 stay
+                    // readable as uint, and a plain -1 would become uint.MaxValue, the same value as
+                    // the not-run result.
+                    returnCode = (uint)setupProcess.ExitCode;
+                }
 
                 /*https://support.microsoft.com/en-us/help/934307/description-of-the-windows-update-standalone-installer-in-windows-vist
                  * 0x0 - The update installed successfully.
