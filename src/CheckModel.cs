@@ -226,11 +226,13 @@ namespace GALRALIX.CADCAM.Setup.Launcher
                 arguments = "/quiet " + arguments;
             }
             logger.Info("Launching {0} {1}", exec, arguments);
-            Process prerequisites = Process.Start(new ProcessStartInfo(exec, arguments));
-            prerequisites.WaitForExit();
-            logger.Info("Prerequisites.exe exitcode = {0}", prerequisites.ExitCode);
-            logger.Trace("End runPrerequisites()");
-            return prerequisites.ExitCode;
+            using (Process prerequisites = Process.Start(new ProcessStartInfo(exec, arguments)))
+            {
+                prerequisites.WaitForExit();
+                logger.Info("Prerequisites.exe exitcode = {0}", prerequisites.ExitCode);
+                logger.Trace("End runPrerequisites()");
+                return prerequisites.ExitCode;
+            }
         }
 
         /// <summary>

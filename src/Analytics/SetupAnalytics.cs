@@ -148,11 +148,13 @@ namespace GALRALIX.CADCAM.Setup.Analytics
 
             string arguments = "/SessionID=" + SessionId.ToString().ToUpper() + " \"" + jsonPath + "\"";
             logger.Info("Starting {0} {1}", collectorPath, arguments);
-            Process collector = Process.Start(new ProcessStartInfo(collectorPath, arguments));
-            if (waitForExit)
+            using (Process collector = Process.Start(new ProcessStartInfo(collectorPath, arguments)))
             {
-                collector.WaitForExit();
-                logger.Debug("Log collector exitcode = {0}", collector.ExitCode);
+                if (waitForExit)
+                {
+                    collector.WaitForExit();
+                    logger.Debug("Log collector exitcode = {0}", collector.ExitCode);
+                }
             }
             logger.Trace("End RunLogCollector()");
         }
