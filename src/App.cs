@@ -179,8 +179,8 @@ namespace GALRALIX.CADCAM.Setup.Launcher
                         // /SessionID is not copied into cmdLine here. initAnalytics appends it
                         // again later. Only the text between the first and second '=' is used.
                         // "/SessionID=" yields an empty value, so a new id is generated.
-                        var wert = arg.Split('=');
-                        sessionid = wert[1].Trim();
+                        var parts = arg.Split('=');
+                        sessionid = parts[1].Trim();
                     }
                     if (string.Equals(arg, "/?", StringComparison.OrdinalIgnoreCase) || string.Equals(arg, "/help", StringComparison.OrdinalIgnoreCase))
                     {
