@@ -41,8 +41,8 @@ namespace GALRALIX.CADCAM.Setup.Launcher
             var uriBuilder = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
             // CodeBase is a file URI with escaped characters, so the path is unescaped; a folder
             // name with a space would otherwise read as %20 and the msu would not be found.
-            var executingDirectory = new FileInfo(Uri.UnescapeDataString(uriBuilder.Path));
-            var fileLocation = executingDirectory.DirectoryName;
+            var executingFile = new FileInfo(Uri.UnescapeDataString(uriBuilder.Path));
+            var fileLocation = executingFile.DirectoryName;
 
             //make update installation path
             var updateInstallationFile = $@"WindowsUpdates\windows6.1-kb{kbNumber}-x64.msu";
