@@ -73,8 +73,8 @@ namespace GALRALIX.CADCAM.Setup.Launcher
                     {
                         // A saved string that is not a valid version makes this constructor throw,
                         // and the exception leaves the method.
-                        Version savedpVersion = new Version(savedVersion);
-                        if (version.CompareTo(savedpVersion) <= 0)
+                        Version parsedVersion = new Version(savedVersion);
+                        if (version.CompareTo(parsedVersion) <= 0)
                         {
                             return true;
                         }
